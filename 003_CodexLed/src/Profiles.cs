@@ -64,14 +64,14 @@ public sealed class Preferences
     public bool Powered { get; set; }
     public bool Paused { get; set; }
     public bool StartWithWindows { get; set; }
-    public bool StartInTray { get; set; }
+    public bool StartInTray { get; set; } = true;
     public bool WebEnabled { get; set; }
     public int WebPort { get; set; }
     public bool NotificationsEnabled { get; set; }
-    public int BlockSize { get; set; }
-    public string NotificationPosition { get; set; } = "";
+    public int BlockSize { get; set; } = 1;
+    public string NotificationPosition { get; set; } = "Derecha";
     public int NotificationReserve { get; set; }
-    public double TravelSeconds { get; set; }
+    public double TravelSeconds { get; set; } = 1;
     public bool ProtectAttention { get; set; }
     public string ActiveProfile { get; set; } = "Trabajo";
     public bool QuietEnabled { get; set; }
@@ -79,7 +79,7 @@ public sealed class Preferences
     public int QuietEndHour { get; set; } = 7;
     public int QuietBrightness { get; set; } = 10;
     public DateTimeOffset MutedUntil { get; set; }
-    public List<Profile> Profiles { get; set; } = new();
+    public List<Profile> Profiles { get; set; } = [new()];
     /// <summary>
     /// Matches ActiveProfile exactly and otherwise falls back to the first profile; indexing throws
     /// on an empty list, which Validate rules out.
@@ -157,7 +157,7 @@ public sealed class Preferences
         QuietStartHour < QuietEndHour ? now.Hour >= QuietStartHour && now.Hour < QuietEndHour :
         now.Hour >= QuietStartHour || now.Hour < QuietEndHour);
 }
-public readonly record struct Pixel(int Hue, int Saturation, int Value)
+public record struct Pixel(int Hue, int Saturation, int Value)
 {
     public static Pixel Black => new(0, 0, 0);
     /// <summary>

@@ -1,0 +1,53 @@
+// Paths and child processes that the tests share: the built stand-ins, the app and the hook client.
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace CodexLed.Tests;
+
+internal static class Stage
+{
+    public static string Repo { get; } = Path.GetFullPath(Path.Combine(Folder(), "..", ".."));
+    public static string Built(string project, string file) => Path.Combine(Repo, project, "bin", "Debug", "net10.0", file);
+    public static string HookClient => Path.Combine(Repo, "001_CodexTab", "bin", "Debug", "CodexLedHook.exe");
+    public static string DeviceFile => Path.Combine(Repo, "003_CodexLed", "device.local.json");
+
+    public static string TempFolder()
+    {
+        var path = Path.Combine(Path.GetTempPath(), "codexled-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(path);
+        return path;
+    }
+
+    public static Process Start(string file, string arguments, IDictionary<string, string>? environment = null, string? folder = null)
+    {
+        var start = new ProcessStartInfo(file, arguments) { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = folder ?? Repo };
+        foreach (var (name, value) in environment ?? new Dictionary<string, string>()) start.Environment[name] = value;
+        return Process.Start(start)!;
+    }
+
+    /// <summary>The strip stand-in; its output lines are collected into the returned list.</summary>
+    public static (Process Process, List<string> Lines) Strip()
+    {
+        var strip = Start("dotnet", $"\"{Built("stubs/TuyaStrip", "TuyaStrip.dll")}\" \"{DeviceFile}\"");
+        var lines = new List<string>();
+        var ready = new ManualResetEventSlim();
+        strip.OutputDataReceived += (_, e) => { if (e.Data is null) return; lock (lines) lines.Add(e.Data); ready.Set(); };
+        strip.BeginOutputReadLine();
+        Assert.True(ready.Wait(20000), "La tira simulada no ha arrancado");
+        return (strip, lines);
+    }
+
+    public static void Until(Func<bool> condition, string message, int seconds = 20)
+    {
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < end, message);
+            Thread.Sleep(100);
+        }
+    }
+
+    private static string Folder([CallerFilePath] string path = "") => Path.GetDirectoryName(path)!;
+}
