@@ -22,15 +22,15 @@ public class AppTests
         using var app = Stage.Start("dotnet", $"\"{Stage.Built("003_CodexLed", "CodexLed.dll")}\"", environment);
         try
         {
-            Stage.Until(() => { try { return NativeControl.Send("status").Contains("\"connected\""); } catch (TimeoutException) { return false; } }, "La app no responde");
+            Stage.Until(() => Stage.Status().Contains("\"connected\""), "La app no responde");
             using var session = Stage.Start(Stage.Built("stubs/Codex", "codex"), "prompt approval wait 8", environment, root);
             // The attention colour (#FFCE00 at 35 %) blinks on the segments of the only session.
-            Stage.Until(() => NativeControl.Send("status").Contains("\"state\":\"attention\""), "El hook no ha llegado");
+            Stage.Until(() => Stage.Status().Contains("\"state\":\"attention\""), "El hook no ha llegado");
             Stage.Until(() => { lock (lines) return lines.Any(l => l.Contains("#5C4900 #5C4900")); }, "La tira no muestra atención");
             Assert.True(File.Exists(Path.Combine(data, "CodexLed", "status.json")));
             Assert.Equal("Cerrando CodexLed", NativeControl.Send("quit"));
             Assert.True(app.WaitForExit(15000));
-            lock (lines) Assert.Equal(string.Join(' ', Enumerable.Repeat("#000000", 20)), lines[^1][(lines[^1].IndexOf('#'))..]);
+            Stage.Until(() => { lock (lines) return lines.Last(l => l.StartsWith("power=")).EndsWith(string.Join(' ', Enumerable.Repeat("#000000", 20))); }, "La tira no queda apagada", 5);
         }
         finally
         {

@@ -49,5 +49,15 @@ internal static class Stage
         }
     }
 
+    /// <summary>
+    /// The status of the running app, or "" while it does not answer. A client that connects
+    /// while the control channel is between two requests sees its connection reset.
+    /// </summary>
+    public static string Status()
+    {
+        try { return NativeControl.Send("status"); }
+        catch (Exception ex) when (ex is TimeoutException or IOException) { return ""; }
+    }
+
     private static string Folder([CallerFilePath] string path = "") => Path.GetDirectoryName(path)!;
 }
