@@ -28,7 +28,7 @@ public class AppTests
             Stage.Until(() => Stage.Status().Contains("\"state\":\"attention\""), "El hook no ha llegado");
             Stage.Until(() => { lock (lines) return lines.Any(l => l.Contains("#5C4900 #5C4900")); }, "La tira no muestra atención");
             Assert.True(File.Exists(Path.Combine(data, "CodexLed", "status.json")));
-            Assert.Equal("Cerrando CodexLed", NativeControl.Send("quit"));
+            Assert.Equal("Cerrando CodexLed", Stage.Send("quit"));
             Assert.True(app.WaitForExit(15000));
             Stage.Until(() => { lock (lines) return lines.Last(l => l.StartsWith("power=")).EndsWith(string.Join(' ', Enumerable.Repeat("#000000", 20))); }, "La tira no queda apagada", 5);
         }

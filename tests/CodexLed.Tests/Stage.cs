@@ -50,12 +50,22 @@ internal static class Stage
     }
 
     /// <summary>
-    /// The status of the running app, or "" while it does not answer. A client that connects
-    /// while the control channel is between two requests sees its connection reset.
+    /// A command to the running app. A client that connects while the control channel is between
+    /// two requests sees its connection reset before the command is read, so it is sent again.
     /// </summary>
+    public static string Send(string command)
+    {
+        for (var attempt = 0; ; attempt++)
+        {
+            try { return NativeControl.Send(command); }
+            catch (IOException) when (attempt < 5) { Thread.Sleep(50); }
+        }
+    }
+
+    /// <summary>The status of the running app, or "" while it does not answer.</summary>
     public static string Status()
     {
-        try { return NativeControl.Send("status"); }
+        try { return Send("status"); }
         catch (Exception ex) when (ex is TimeoutException or IOException) { return ""; }
     }
 
