@@ -15,14 +15,14 @@ public sealed class LifecycleHookWatcher : IDisposable
     private readonly Action<LifecycleEvent> callback;
     /// <summary>Path to the write time and length of the record last handed on.</summary>
     private readonly Dictionary<string, (DateTime Written, long Length)> seen = new();
-    public string Directory { get; }
+    private readonly string folder;
 
     public LifecycleHookWatcher(Action<LifecycleEvent> callback)
     {
         this.callback = callback;
         var home = Environment.GetEnvironmentVariable("CODEX_HOME");
         if (string.IsNullOrWhiteSpace(home)) home = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".codex");
-        Directory = Path.Combine(home, "led-events");
+        folder = Path.Combine(home, "led-events");
         _ = Task.Run(Watch);
     }
 
@@ -38,8 +38,8 @@ public sealed class LifecycleHookWatcher : IDisposable
 
     private void Scan()
     {
-        if (!System.IO.Directory.Exists(Directory)) return;
-        foreach (var file in System.IO.Directory.EnumerateFiles(Directory, "*.json"))
+        if (!Directory.Exists(folder)) return;
+        foreach (var file in Directory.EnumerateFiles(folder, "*.json"))
         {
             if (Path.GetFileName(file) == "client-health.json") continue;
             var info = new FileInfo(file);
