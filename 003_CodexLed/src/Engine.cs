@@ -241,6 +241,9 @@ public sealed class Engine : IAsyncDisposable
             {
                 if (DateTimeOffset.UtcNow - value.Stamp < TimeSpan.FromSeconds(60)) hooksVerified = true;
                 CurrentSessions.Update(hooks.Merge(hooksOnly ? new() : fallback, true), DateTimeOffset.UtcNow);
+                // An ended session leaves at once, not 1.5 s after its last snapshot: in slow mode no
+                // further snapshot may come for 10 seconds.
+                if (value.Event == "SessionEnd") { CurrentSessions.Entries.RemoveAll(e => e.id == value.SessionId); CurrentSessions.Excluded.Remove(value.SessionId); }
                 if (hooksOnly) monitorStatus = "Prueba solo hooks: " + (hooks.Received - testStartCount) + " eventos reales";
                 UpdateMonitorRate();
             }

@@ -2,6 +2,8 @@
  * Keeps the newest lifecycle hook state of each Codex session. Accept admits one record written by
  * the hook client after checking its id, event, stamp and owner process; Merge lays the admitted
  * states over a monitor snapshot, so a hook shows on the strip before the monitor's next poll.
+ * Codex exits right after its SessionEnd hook returns, so the end of a session the ledger holds
+ * needs no live owner, and an ended session stays out of the merge whatever its owner's state.
  */
 using System.Diagnostics;
 using System.Text.RegularExpressions;
@@ -41,7 +43,7 @@ public sealed class HookLedger
         if (value.Stamp < fresh) return false;
         if (states.TryGetValue(value.SessionId, out var held) &&
             (value.Stamp < held.Stamp || value.Stamp == held.Stamp && value.Event == held.Event)) return false;
-        if (requireLiveOwner && !OwnerAlive(value)) return false;
+        if (requireLiveOwner && !(value.Event == "SessionEnd" && states.ContainsKey(value.SessionId)) && !OwnerAlive(value)) return false;
         states[value.SessionId] = value;
         Received++; LastEvent = value.Event; LastRealAt = value.Stamp;
         return true;
@@ -54,7 +56,7 @@ public sealed class HookLedger
 
     public MonitorSnapshot Merge(MonitorSnapshot snapshot, bool requireLiveOwner)
     {
-        var live = states.Values.Where(h => !requireLiveOwner || OwnerAlive(h)).ToDictionary(h => h.SessionId);
+        var live = states.Values.Where(h => !requireLiveOwner || h.Event == "SessionEnd" || OwnerAlive(h)).ToDictionary(h => h.SessionId);
         var result = new MonitorSnapshot { unsupported = snapshot.unsupported, at = snapshot.at, status = snapshot.status };
         foreach (var session in snapshot.sessions)
         {

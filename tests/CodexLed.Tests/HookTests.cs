@@ -18,13 +18,19 @@ public class HookTests
         Assert.True(ledger.Accept(new LifecycleEvent { SessionId = "a", Event = "Stop", Stamp = now, ProcessId = self.Id, ProcessStart = Start(self) + TimeSpan.TicksPerSecond / 2 }, now, true));
         Assert.True(ledger.Covers("a"));
         using var owner = Process.Start("sleep", "2");
-        Assert.True(ledger.Accept(new LifecycleEvent { SessionId = "b", Event = "Interrupt", Stamp = now, ProcessId = owner.Id, ProcessStart = Start(owner) }, now, true));
+        var ownerStart = Start(owner);
+        Assert.True(ledger.Accept(new LifecycleEvent { SessionId = "b", Event = "Interrupt", Stamp = now, ProcessId = owner.Id, ProcessStart = ownerStart }, now, true));
         Assert.Equal(["done", "interrupted"], ledger.Merge(new MonitorSnapshot(), true).sessions.OrderBy(s => s.id).Select(s => s.state));
         owner.WaitForExit();
         Assert.Equal("a", ledger.Merge(new MonitorSnapshot(), true).sessions.Single().id);
         Assert.Equal(2, ledger.Merge(new MonitorSnapshot(), false).sessions.Count);
         Assert.False(ledger.Covers("b"));
         Assert.False(ledger.Accept(new LifecycleEvent { SessionId = "c", Event = "Stop", Stamp = now, ProcessId = owner.Id, ProcessStart = Start(self) }, now, true));
+        // Codex exits right after its SessionEnd hook: a held session's end needs no live owner and
+        // takes the session out of a snapshot that still lists it; one never held stays refused.
+        Assert.True(ledger.Accept(new LifecycleEvent { SessionId = "b", Event = "SessionEnd", Stamp = now.AddSeconds(1), ProcessId = owner.Id, ProcessStart = ownerStart }, now, true));
+        Assert.Equal(["a"], ledger.Merge(new MonitorSnapshot { sessions = [new SessionInfo { id = "b", state = "attention", state_at = now.ToString("O") }] }, true).sessions.Select(s => s.id));
+        Assert.False(ledger.Accept(new LifecycleEvent { SessionId = "d", Event = "SessionEnd", Stamp = now, ProcessId = owner.Id, ProcessStart = ownerStart }, now, true));
     }
 
     [Fact]
