@@ -457,9 +457,10 @@ namespace CodexTab
         public void Review(Session session)
         {
             Reviewed[session.Id] = ReviewKey(session);
-            // Past 300 entries, removes enough keys to get back to 250, so 301 entries lose 51,
-            // taken from the start of the key enumeration.
-            if (Reviewed.Count > 300) foreach (string key in Reviewed.Keys.Take(Reviewed.Count - 250).ToArray()) Reviewed.Remove(key);
+            // Past 300 entries, keeps the last 250 of the key enumeration, so 301 entries lose the
+            // 51 oldest. The kept ones go into a new dictionary, which leaves no freed slots for
+            // later keys to fill, so new keys stay at the end of the enumeration.
+            if (Reviewed.Count > 300) Reviewed = Reviewed.Skip(Reviewed.Count - 250).ToDictionary(p => p.Key, p => p.Value);
         }
         /// <summary>
         /// The round-trip format keeps full tick precision, so two states entered within the same
