@@ -4,7 +4,7 @@
  * frame is built by Pack and read back through Receive and Unpack. Write sends a JSON set of DP
  * values and reads frames until one reports the expected DP value, sending one status query if the
  * strip is silent for a second. Connect must complete before any other call, and any failure in
- * Write disposes the socket so that the next call reconnects.
+ * Write or KeepAlive disposes the socket so that the next call reconnects.
  */
 namespace CodexLed;
 
@@ -268,11 +268,19 @@ public sealed partial class TuyaLan : IDisposable
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
         timeout.CancelAfter(3500);
         var payload = JsonSerializer.SerializeToUtf8Bytes(new { gwId = config.id, devId = config.id });
-        await Send(0x09, payload, timeout.Token);
-        // Frames are read until one with command 0x09 arrives. This method does not dispose on
-        // failure.
-        while ((await Receive(timeout.Token)).Command != 0x09)
+        try
         {
+            await Send(0x09, payload, timeout.Token);
+            // Frames are read until one with command 0x09 arrives. As in Write, a failure disposes
+            // the socket, since a read may have stopped mid-frame, so the next call reconnects.
+            while ((await Receive(timeout.Token)).Command != 0x09)
+            {
+            }
+        }
+        catch
+        {
+            Dispose();
+            throw;
         }
         Heartbeats++;
     }
