@@ -160,9 +160,10 @@ public sealed class Engine : IAsyncDisposable
     }
 
     /// <summary>
-    /// Acts on the monitor-fed store only, not on the hooks-only store.
+    /// Acts on the store on display: the hooks-only store during the test, so the saved
+    /// monitor-fed sessions are left untouched.
     /// </summary>
-    public void Dismiss(string id) => commands.Enqueue(() => sessions.Dismiss(id));
+    public void Dismiss(string id) => commands.Enqueue(() => CurrentSessions.Dismiss(id));
     public void DismissNotice(string app) => commands.Enqueue(() => notices.Dismiss(app));
     public void Preview(string effect, string color, int seconds = 8, double period = 5) =>
         commands.Enqueue(() => { previewEffect = effect; previewColor = color; previewPeriod = period; previewUntil = DateTimeOffset.UtcNow.AddSeconds(seconds); nativeSignature = ""; });
