@@ -325,10 +325,11 @@ namespace CodexTab {
   }
   /// <summary>
   /// Writes a hook configuration in which every listed event runs the executable with --hook and
-  /// --data-dir, both paths quoted, with timeout 3. An existing destination file is overwritten.
+  /// --data-dir, both paths quoted, with timeout 3; backslashes that end the data directory are
+  /// doubled so they do not escape its closing quote. An existing destination file is overwritten.
   /// </summary>
   public static void WriteTemplate(string executable,string dataDirectory,string destination){
-   string command="\""+executable+"\" --hook --data-dir \""+dataDirectory+"\"";
+   string command="\""+executable+"\" --hook --data-dir \""+Regex.Replace(dataDirectory,@"(\\+)$","$1$1")+"\"";
    var events=new Dictionary<string,object>();
    foreach(var name in Events)events[name]=new[]{new{hooks=new[]{new{type="command",command=command,timeout=3}}}};
    File.WriteAllText(destination,Json.Serialize(new{description="Codex Tab: avisos locales de estado. No modifica ni aprueba acciones.",hooks=events}),new UTF8Encoding(false));
