@@ -1,7 +1,7 @@
 /*
  * Stand-in for the LED strip, a device that speaks Tuya's local protocol 3.5: it listens on
  * 127.0.0.1:6668 with the local key from device.local.json (first argument, default
- * 003_CodexLed/device.local.json), runs the three-message handshake, answers status queries (0x10)
+ * CodexLed/device.local.json), runs the three-message handshake, answers status queries (0x10)
  * and control messages (0x0D) with the data points it holds and heartbeats (0x09) with 0x09. It
  * keeps power (DP 20), mode (DP 21), scene (DP 51) and the 20 segment colours painted through
  * DP 61, and prints one line per change.
@@ -14,7 +14,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
-var file = args.Length > 0 ? args[0] : Path.Combine("003_CodexLed", "device.local.json");
+var file = args.Length > 0 ? args[0] : Path.Combine("CodexLed", "device.local.json");
 var localKey = Encoding.UTF8.GetBytes(JsonNode.Parse(File.ReadAllText(file))!["local_key"]!.GetValue<string>());
 var port = args.Length > 1 ? int.Parse(args[1]) : 6668;
 var dps = new JsonObject { ["20"] = false, ["21"] = "white" };

@@ -19,7 +19,7 @@ public class AppTests
             { ["SessionStart"] = new[] { hook }, ["UserPromptSubmit"] = new[] { hook }, ["PermissionRequest"] = new[] { hook } } }));
         var environment = new Dictionary<string, string> { ["XDG_DATA_HOME"] = data, ["CODEX_HOME"] = codex };
         var (strip, lines) = Stage.Strip();
-        using var app = Stage.Start("dotnet", $"\"{Stage.Built("003_CodexLed", "CodexLed.dll")}\"", environment);
+        using var app = Stage.Start("dotnet", $"\"{Stage.Built("CodexLed", "CodexLed.dll")}\"", environment);
         try
         {
             Stage.Until(() => Stage.Status().Contains("\"connected\""), "La app no responde");

@@ -19,7 +19,7 @@ public sealed class RunningApp : IDisposable
         Centre = Path.Combine(Codex, "centre.json");
         File.WriteAllText(Centre, "[]");
         (strip, Lines) = Stage.Strip();
-        app = Stage.Start("dotnet", $"\"{Stage.Built("003_CodexLed", "CodexLed.dll")}\"",
+        app = Stage.Start("dotnet", $"\"{Stage.Built("CodexLed", "CodexLed.dll")}\"",
             new Dictionary<string, string> { ["XDG_DATA_HOME"] = data, ["CODEX_HOME"] = Codex, ["CODEXLED_NOTIFICATIONS"] = Centre });
         Stage.Until(() => Stage.Status().Contains("\"connected\":true"), "La app no responde");
     }

@@ -10,8 +10,8 @@ internal static class Stage
 {
     public static string Repo { get; } = Path.GetFullPath(Path.Combine(Folder(), "..", ".."));
     public static string Built(string project, string file) => Path.Combine(Repo, project, "bin", "Debug", "net10.0", file);
-    public static string HookClient => Path.Combine(Repo, "001_CodexTab", "bin", "Debug", "CodexLedHook.exe");
-    public static string DeviceFile => Path.Combine(Repo, "003_CodexLed", "device.local.json");
+    public static string HookClient => Path.Combine(Repo, "CodexTab", "CodexLedHook", "bin", "Debug", "CodexLedHook.exe");
+    public static string DeviceFile => Path.Combine(Repo, "CodexLed", "device.local.json");
 
     public static string TempFolder()
     {

@@ -10,7 +10,7 @@ namespace CodexTab.Tests
     {
         public static readonly string Repo = Path.GetFullPath(Path.Combine(Folder(), "..", ".."));
         public static string Codex => Path.Combine(Repo, "stubs", "Codex", "bin", "Debug", "net10.0", "codex");
-        public static string HookClient => Path.Combine(Repo, "001_CodexTab", "bin", "Debug", "CodexLedHook.exe");
+        public static string HookClient => Path.Combine(Repo, "CodexTab", "CodexLedHook", "bin", "Debug", "CodexLedHook.exe");
 
         public static string TempFolder()
         {
