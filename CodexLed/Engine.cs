@@ -366,14 +366,14 @@ public sealed class Engine : IAsyncDisposable
         if (previewing || (!profile.CodexEnabled && !hooksOnly))
         {
             string mode = previewing ? previewEffect : profile.AmbientEffect;
-            string base_ = previewing ? previewColor : profile.AmbientColor;
+            string baseColor = previewing ? previewColor : profile.AmbientColor;
             if (mode == "Reparto de chats") output = SessionColors.WorkingPreview(profile, previewChatCount, brightness);
             else if (mode == "Gradiente")
                 for (int i = 0; i < output.Length; i++)
-                    output[i] = new Pixel((int)((Pixel.FromHex(base_).Hue + i * 180.0 / 20) % 360), 1000, (int)(brightness * 1000));
+                    output[i] = new Pixel((int)((Pixel.FromHex(baseColor).Hue + i * 180.0 / 20) % 360), 1000, (int)(brightness * 1000));
             else
             {
-                var frame = SessionColors.Effect(new EffectRule { Color = base_, Effect = mode, PeriodSeconds = previewing ? previewPeriod : profile.AmbientPeriod }, seconds, brightness);
+                var frame = SessionColors.Effect(new EffectRule { Color = baseColor, Effect = mode, PeriodSeconds = previewing ? previewPeriod : profile.AmbientPeriod }, seconds, brightness);
                 Array.Fill(output, frame);
             }
         }
@@ -399,11 +399,11 @@ public sealed class Engine : IAsyncDisposable
         {
             // Copies the frame before notices are drawn over it, so attention and error segments
             // can be put back when protection is on.
-            var session = (Pixel[])output.Clone();
+            var sessionPixels = (Pixel[])output.Clone();
             notices.Overlay(output, preferences, now);
             if (preferences.ProtectAttention && profile.CodexEnabled && !previewing)
                 foreach (int s in layout.Where(x => x.EffectiveState is "attention" or "error").SelectMany(x => x.Segments))
-                    output[s - 1] = session[s - 1];
+                    output[s - 1] = sessionPixels[s - 1];
         }
         return output;
     }

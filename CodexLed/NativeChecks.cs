@@ -275,17 +275,17 @@ public static class NativeChecks { private static int checks; private static voi
   Assert(activity.Resolve(session,now.AddMilliseconds(2500),1).State=="done","Green follows at 500 ms from confirmation");
   Assert(activity.Resolve(session,now.AddMilliseconds(3499),1).State=="done","Green retains its full configured duration after the hold");
   Assert(activity.Resolve(session,now.AddMilliseconds(3500),1).State=="idle","Green ends normally after its own duration");
-  var long1=new MinimumActivity();
+  var longHold=new MinimumActivity();
   // Confirming at now means that by +600 ms the 500 ms minimum has passed, and the configured
   // effect resumes.
-  var longWork=Active("working");long1.Resolve(longWork,now,5);long1.ConfirmBlue(longWork.id,longWork.TurnKey,now);Assert(!long1.Resolve(longWork,now.AddMilliseconds(600),5).SolidWorking,"Long work resumes its configured effect after the initial minimum");
-  Assert(long1.Resolve(Active("done",at:now.AddMilliseconds(700)),now.AddMilliseconds(700),5).State=="done","A long turn finishes without an additional blue delay");
+  var longWork=Active("working");longHold.Resolve(longWork,now,5);longHold.ConfirmBlue(longWork.id,longWork.TurnKey,now);Assert(!longHold.Resolve(longWork,now.AddMilliseconds(600),5).SolidWorking,"Long work resumes its configured effect after the initial minimum");
+  Assert(longHold.Resolve(Active("done",at:now.AddMilliseconds(700)),now.AddMilliseconds(700),5).State=="done","A long turn finishes without an additional blue delay");
   // A new turn id makes the previous confirmation useless, so solid working starts again.
-  Assert(long1.Resolve(Active("done","next",now.AddMilliseconds(800)),now.AddMilliseconds(800),5).SolidWorking,"The next turn cannot reuse the previous turn's confirmed minimum");
-  var long2=new MinimumActivity();long2.Resolve(longWork,now,5);
+  Assert(longHold.Resolve(Active("done","next",now.AddMilliseconds(800)),now.AddMilliseconds(800),5).SolidWorking,"The next turn cannot reuse the previous turn's confirmed minimum");
+  var bypassHold=new MinimumActivity();bypassHold.Resolve(longWork,now,5);
   // Attention and error show at once, although this turn was never confirmed.
-  Assert(long2.Resolve(Active("attention"),now.AddMilliseconds(50),5).State=="attention","Attention bypasses the blue hold immediately");
-  Assert(long2.Resolve(Active("error"),now.AddMilliseconds(60),5).State=="error","Errors bypass the blue hold immediately");
+  Assert(bypassHold.Resolve(Active("attention"),now.AddMilliseconds(50),5).State=="attention","Attention bypasses the blue hold immediately");
+  Assert(bypassHold.Resolve(Active("error"),now.AddMilliseconds(60),5).State=="error","Errors bypass the blue hold immediately");
   var restarted=new MinimumActivity();
   // Reset with the current sessions marks their turns as already seen, so a done turn stays done
   // after a restart.
