@@ -88,7 +88,7 @@ namespace CodexTab {
        var ids=new List<int>();
        for(int i=0;i<count;i++){
         long id=Marshal.ReadIntPtr(buffer,IntPtr.Size+i*IntPtr.Size).ToInt64();
-        if(id>0&&id!=GetCurrentProcessId()&&id<=2147483647)ids.Add((int)id);
+        if(id>0&&id!=GetCurrentProcessId()&&id<=int.MaxValue)ids.Add((int)id);
        }
        return ids.Distinct().ToArray();
       }

@@ -27,7 +27,7 @@ namespace CodexTab
         {
             // A new serializer is built on every call, with limits large enough that a line up to
             // RolloutReader.MaxLine can be parsed.
-            return new JavaScriptSerializer { MaxJsonLength = 16 * 1024 * 1024, RecursionLimit = 80 };
+            return new JavaScriptSerializer { MaxJsonLength = RolloutReader.MaxLine, RecursionLimit = 80 };
         }
 
         public static Dictionary<string, object> Parse(string text)
@@ -115,7 +115,7 @@ namespace CodexTab
         /// Lines longer than this are dropped whole and counted as malformed instead of being
         /// buffered.
         /// </summary>
-        const int MaxLine = 16 * 1024 * 1024;
+        internal const int MaxLine = 16 * 1024 * 1024;
         public long Offset;
         public int MalformedLines { get; private set; }
         public readonly Session Value = new Session();
