@@ -24,8 +24,7 @@ public static class Paths
         {
             // Package.Current throws when the process has no package identity, and the catches
             // below then fall back to the plain local app data folder.
-            ReadOnlySpan<string> pieces = [local, "Packages", Package.Current.Id.FamilyName, "LocalCache", "Local", "CodexLed"];
-            return Path.Combine(pieces);
+            return Path.Combine(local, "Packages", Package.Current.Id.FamilyName, "LocalCache", "Local", "CodexLed");
         }
         catch (InvalidOperationException) { return Path.Combine(local, "CodexLed"); }
         catch (COMException) { return Path.Combine(local, "CodexLed"); }

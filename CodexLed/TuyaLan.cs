@@ -45,7 +45,7 @@ public sealed partial class TuyaLan : IDisposable
     public static byte[] Pack(uint sequence, uint command, ReadOnlySpan<byte> payload, byte[] key,
         byte[]? nonce = null)
     {
-        nonce ??= [.. RandomNumberGenerator.GetBytes(12)];
+        nonce ??= RandomNumberGenerator.GetBytes(12);
         var header = new byte[18];
         BinaryPrimitives.WriteUInt32BigEndian(header, 0x6699);
         BinaryPrimitives.WriteUInt32BigEndian(header.AsSpan(6), sequence);
