@@ -8,9 +8,9 @@
  */
 namespace CodexLed;
 /// <summary>
-/// The complete visual frame for a logical session. The same explicit type in N
-/// lets a dormant Codex turn ride a cyclic animation, while ordinary sessions
-/// carry a defaulted, side-effect-free solid-work request.
+/// The complete visual frame for a logical session: the state it shows and whether
+/// working is drawn solid while MinimumActivity holds it; ordinary sessions carry
+/// the defaulted false.
 /// </summary>
 public readonly record struct ActivityFrame(string State, bool SolidWorking = false);
 

@@ -47,7 +47,7 @@ public sealed class Profile
     public double IdleSeconds { get; set; } = 120;
     public double DoneSeconds { get; set; } = 5;
     public string AmbientColor { get; set; } = "#883CFF";
-    /// <summary>Interpretation of the same tempo for every editable state and for ambient mode.</summary>
+    /// <summary>The effect shown when sessions are off in the profile, at AmbientPeriod.</summary>
     public string AmbientEffect { get; set; } = "Fijo";
     public int NativeMode { get; set; } = 3;
     public int NativeSpeed { get; set; } = 30;
@@ -161,7 +161,7 @@ public record struct Pixel(int Hue, int Saturation, int Value)
 {
     public static Pixel Black => new(0, 0, 0);
     /// <summary>
-    /// Converts a user-selected #RRGGBB color to N's HSV ranges
+    /// Converts a user-selected #RRGGBB color to the strip's HSV ranges
     /// (hue in degrees, S/V 0-1000) without changing its hue. The returned
     /// components are rounded to whole numbers.
     /// </summary>
@@ -197,7 +197,7 @@ public record struct Pixel(int Hue, int Saturation, int Value)
     /// </summary>
     public Pixel Scale(double value) => this with
     {
-        // N's master dimming is requested in steps of 20.
+        // The strip's master dimming is requested in steps of 20.
         Value = Math.Clamp((int)Math.Round(Value * value / 20) * 20, 0, 1000)
     };
     /// <summary>
@@ -290,9 +290,7 @@ public sealed class SessionStore
                 before == previous.started_at && current.started_at == previous.started_at &&
                 current.turn_id.Length > 0)
                 Excluded[current.id] = current.TurnKey;
-            /* Act/state are two Codex journals and can briefly rotate around an
-               acknowledgement. Only stable evidence that another turn is present
-               returns a dismissed row without reordering its source list. */
+            // Only evidence that another turn is present returns a dismissed row.
             if (Excluded.TryGetValue(current.id, out var dismissedTurn) && current.TurnKey != dismissedTurn)
             {
                 // A different turn clears the dismissal and gives the row a fresh order, placing
@@ -311,7 +309,7 @@ public sealed class SessionStore
             Excluded.Remove(e.id);
         }
     }
-    /// <summary>Remove one local device notification without hiding other dormant monitor indicators.</summary>
+    /// <summary>Hides one session's indicator without hiding the other sessions.</summary>
     public void Dismiss(string id)
     {
         var s = Entries.FirstOrDefault(e => e.id == id);
@@ -326,9 +324,9 @@ public sealed class SessionStore
     }
 
     /// <summary>
-    /// Allocates only the physical segments N reports as usable and optionally
+    /// Allocates only the segments the caller passes as usable and optionally
     /// translates each latched semantic state into the presentation chosen by
-    /// the surrounding profile.
+    /// the caller.
     /// </summary>
     public List<SessionInfo> Layout(Profile profile, DateTimeOffset now, int[] segments,
         Func<SessionInfo, string>? presentation = null)
