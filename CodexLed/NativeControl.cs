@@ -22,10 +22,10 @@ public sealed class NativeControl : IDisposable
         while (!cancel.IsCancellationRequested)
         {
             try
-        {
-            // A new server instance is created for each connection and limited to one, so each
-            // request is answered and closed before the next client is accepted.
-            using var server = new NamedPipeServerStream(Name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+            {
+                // A new server instance is created for each connection and limited to one, so each
+                // request is answered and closed before the next client is accepted.
+                using var server = new NamedPipeServerStream(Name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                 await server.WaitForConnectionAsync(cancel.Token);
                 using var reader = new StreamReader(server, Encoding.UTF8, false, 1024, true);
                 using var writer = new StreamWriter(server, new UTF8Encoding(false), 1024, true) { AutoFlush = true };
