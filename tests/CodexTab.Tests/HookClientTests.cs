@@ -1,4 +1,4 @@
-// T1: the hook client run by the Codex stand-in, and the input it refuses.
+// The hook client run by the Codex stand-in, and the input it refuses.
 using System.Diagnostics;
 using System.IO;
 using System.Linq;

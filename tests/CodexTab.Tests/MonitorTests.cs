@@ -1,4 +1,4 @@
-// T2: the rollout rules, CodexMonitor.Poll over a Codex stand-in, the history database and the
+// The rollout rules, CodexMonitor.Poll over a Codex stand-in, the history database and the
 // helper's line format.
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// T4 and T5: the hook configuration and the tab preferences.
+// The hook configuration and the tab preferences.
 using System.IO;
 using System.Linq;
 using Xunit;
